@@ -38,7 +38,7 @@ namespace FenroRio
 {
  public sealed partial class UpdateEngine
  {
- private async Task<UpdateResult> Check(Action<UpdateProgress> progress, CancellationToken token, Func<byte[], byte[], Task> selfUpdate, Action<string> log, bool forPlay, bool preferInstalled, bool timerCheck, bool startupCheck)
+ public async Task<UpdateResult> RunAsync(Action<UpdateProgress> progress, CancellationToken token, Func<byte[], byte[], Task> selfUpdate, Action<string> log, bool forPlay, bool preferInstalled, bool timerCheck, bool startupCheck)
  {
  LastRunReusedReady = false;
  LauncherLog.BeginCheck(root);

@@ -24,7 +24,7 @@ namespace FenroRio
 public sealed class UpdateTrust { public bool enabled { get; set; } public string base_url { get; set; } public string channel { get; set; } public string profile_id { get; set; } public string modulus { get; set; } public string exponent { get; set; } }
 public sealed class UpdateFile { public string path { get; set; } public long bytes { get; set; } public string sha256 { get; set; } public string object_path { get; set; } public string[] previous_sha256 { get; set; } }
 public sealed class UpdateManifest { public int schema_version { get; set; } public string channel { get; set; } public string profile_id { get; set; } public string release_id { get; set; } public long sequence { get; set; } public string game_version { get; set; } public string min_launcher_version { get; set; } public string notes { get; set; } public string patch_title { get; set; } public string[] patch_ids { get; set; } public UpdateFile[] files { get; set; } public string[] removals { get; set; } public UpdatePathPolicy path_policy { get; set; } public UpdatePack[] packs { get; set; } public LauncherRelease launcher { get; set; } }
-public sealed class UpdatePackObject { public string sha256 { get; set; } public long bytes { get; set; } }
+public sealed class UpdatePackObject { public string sha256 { get; set; } public long bytes { get; set; } public string compression { get; set; } }
 public sealed class UpdatePack { public string release_id { get; set; } public string format { get; set; } public string sha256 { get; set; } public long bytes { get; set; } public UpdatePackObject[] objects { get; set; } }
 /// <summary>
 /// Internal fields, so JavaScriptSerializer neither reads nor fills them.

@@ -264,7 +264,9 @@ namespace FenroRio
         }
         private IPAddress[] ResolveDoh(string hostname, CancellationToken token)
         {
-            var sources = new[] { "https://1.1.1.1/dns-query", "https://8.8.8.8/resolve" };
+            // The appSettings key DohSources in the launcher's .config replaces the public
+            // resolvers with its space-separated URLs.
+            var sources = (System.Configuration.ConfigurationManager.AppSettings["DohSources"] ?? "https://1.1.1.1/dns-query https://8.8.8.8/resolve").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var source in sources)
             {
                 try

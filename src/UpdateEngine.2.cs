@@ -340,7 +340,7 @@ namespace FenroRio {
             AtomicWrite(Internal("installed-release.json"), raw);
             // Reads the record back and compares every byte before the summary is written.
             if (!File.ReadAllBytes(Internal("installed-release.json")).SequenceEqual(raw)) throw new IOException("บันทึก installed-release.json หลังติดตั้งไม่ตรง · ตรวจและซ่อมไฟล์");
-            Save("installed.json", new { manifest.sequence, manifest.release_id, manifest.game_version, title=DisplayTitle(manifest), manifest.patch_ids, manifest.notes });
+            Save("installed.json", new { manifest.sequence, manifest.release_id, manifest.game_version, patch_title=DisplayTitle(manifest), manifest.patch_ids, manifest.notes });
         }
 
         public static UpdateManifest ReadInstalledManifest(string clientRoot, UpdateTrust identity) {

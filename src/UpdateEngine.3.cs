@@ -84,96 +84,42 @@ public sealed partial class UpdateEngine {
         var meter = new DownloadMeter();
         meter.Sample(0, true);
         var progressClock = Stopwatch.StartNew();
-        int revision = Downloads.Revision;
         Action<string, bool> report = (name, force) => {
             lock (sync) {
-                // Reports from a download session that has since been replaced are dropped.
-                if (revision != Downloads.Revision) return;
+                // Reports are spaced at least 100 ms apart unless forced, as FileProgress does.
+                if (!force && progressClock.ElapsedMilliseconds < 100) return;
+                progressClock.Restart();
                 long current = received.Values.Sum();
-                MemoryStatusEx memory = new MemoryStatusEx {
-                    length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx))
-                };
-                memory.ullAvailPhys = ulong.MaxValue;
-                bool readMemory = GlobalMemoryStatusEx(out memory);
-                double speed = meter.Sample(networkBytes, false);
+                meter.Sample(networkBytes, false);
                 progress(new UpdateProgress {
-                    current = name,
-                    file = completed,
-                    files = changed.Length,
-                    bytes = totalBytes == 0 ? 0 : Math.Min(100, (int)(current * 100 / totalBytes)),
-                    speed = speed,
-                    eta = totalBytes <= current ? (long?)0 : speed > 0 ? (long?)((totalBytes - current) / speed) : null,
-                    memory = !readMemory || memory.ullTotalPhys == 0 ? null : (int?)((memory.ullTotalPhys - memory.ullAvailPhys) * 100UL / memory.ullTotalPhys)
+                    Phase = "download",
+                    Downloading = true,
+                    FileName = name,
+                    Done = completed,
+                    Total = changed.Length,
+                    DownloadedBytes = current,
+                    TotalBytes = totalBytes,
+                    BytesPerSecond = meter.Rate,
+                    Percent = totalBytes == 0 ? 0 : Math.Min(100, current * 100.0 / totalBytes),
+                    GameVersion = manifest.game_version,
+                    PatchTitle = DisplayTitle(manifest),
+                    PatchIds = manifest.patch_ids,
+                    ReleaseId = manifest.release_id
                 });
             }
         };
         Action<UpdateFile, string, Action<long>> download = (file, part, add) => {
-            var request = GameHost.CreateRequest(manifest.base_url + "/releases/" + manifest.release_id + "/" + file.object_path);
-            request.Timeout = 60000;
-            request.ReadWriteTimeout = 60000;
-            request.AllowAutoRedirect = false;
-            request.Method = "GET";
-            using (var response = (HttpWebResponse)request.GetResponse())
-            using (var input = response.GetResponseStream())
-            using (var checker = new TrustedDownloadTimeout(input, request, response, TimeSpan.FromSeconds(90)))
-            using (var output = new FileStream(part, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None)) {
-                // Resume only when the server answered 206 with a Content-Range that starts
-                // exactly at the bytes already on disk and runs to the end. For 1000 bytes on disk
-                // and a 5000-byte file that is "bytes 1000-4999/5000". Any other reply truncates
-                // the part file and starts from zero.
-                long initial = response.StatusCode == HttpStatusCode.PartialContent && response.Headers[HttpResponseHeader.ContentRange] == "bytes " + output.Length + "-" + (file.bytes - 1) + "/" + file.bytes ? output.Length : 0;
-                byte[] bytes = new byte[128 * 1024];
-                using (var hash = SHA256.Create()) {
-                    // The bytes already on disk are fed through the hash first, so the final
-                    // digest covers the whole file and not just the resumed tail.
-                    if (initial > 0) {
-                        if (initial >= file.bytes) throw new InvalidDataException("Already downloaded");
-                        output.Position = 0;
-                        long seenExisting = 0;
-                        while (seenExisting < initial) {
-                            Downloads.Checkpoint(token);
-                            int partial = output.Read(bytes, 0, (int)Math.Min(bytes.Length, initial - seenExisting));
-                            if (partial <= 0) throw new IOException("Partial download read failed");
-                            hash.TransformBlock(bytes, 0, partial, bytes, 0);
-                            seenExisting += partial;
-                        }
-                        output.Position = initial;
-                        lock (sync) { received[file.sha256] = Math.Min(file.bytes, initial); }
-                    }
-                    else output.SetLength(0);
-                    long seen = output.Length;
-                    int progressRevision = Downloads.Revision;
-                    Action<long> addBytes = n => { Downloads.AddNetwork(progressRevision, n, token); Interlocked.Add(ref networkBytes, n); seen += n; add(n); report(file.path, false); };
-                    while (true) {
-                        Downloads.Checkpoint(token);
-                        int n = 0;
-                        if (seen < file.bytes) {
-                            n = input.Read(bytes, 0, (int)Math.Min(bytes.Length, file.bytes - seen));
-                            if (n <= 0) break;
-                            hash.TransformBlock(bytes, 0, n, bytes, 0);
-                            output.Write(bytes, 0, n);
-                            output.Flush();
-                            addBytes(n);
-                            continue;
-                        }
-                        // Once the declared size is reached, one more byte is read so that a
-                        // longer body is caught rather than silently cut off.
-                        int oneByte = input.ReadByte();
-                        if (oneByte < 0) break;
-                        byte[] extra = new[] { (byte)oneByte };
-                        n = 1;
-                        hash.TransformBlock(extra, 0, n, extra, 0);
-                        output.Write(extra, 0, n);
-                        output.Flush();
-                        addBytes(n);
-                        if (seen > file.bytes) throw new InvalidDataException("Downloaded file exceeds manifest size");
-                    }
-                    hash.TransformFinalBlock(bytes, 0, 0);
-                    output.Flush();
-                    bool okay = seen == file.bytes && output.Length == file.bytes && BitConverter.ToString(hash.Hash).Replace("-", "").ToLowerInvariant() == file.sha256;
-                    if (!okay) throw new InvalidDataException("Downloaded file failed verification");
-                }
-            }
+            // The transport reports the bytes on disk so far. Only what arrived since the last
+            // report counts as network bytes, so a resumed part does not inflate the speed.
+            long onDisk = File.Exists(part) ? new FileInfo(part).Length : 0;
+            transport.Download(file, part, bytes => {
+                Interlocked.Add(ref networkBytes, Math.Max(0, bytes - onDisk));
+                onDisk = bytes;
+                add(bytes);
+                report(file.path, false);
+            }, token);
+            // A part that fails its hash is removed, so the next attempt starts from zero.
+            if (!Matches(part, file.sha256)) { File.Delete(part); throw new InvalidDataException("Downloaded file failed verification"); }
         };
         Downloads.Begin();
         try {
@@ -228,7 +174,7 @@ public sealed partial class UpdateEngine {
                         return;
                     }
                     try {
-                        download(file, part, n => { lock (sync) { received[file.sha256] += n; } });
+                        download(file, part, n => { lock (sync) { received[file.sha256] = n; } });
                         verified = true;
                         // File.Move fails when the destination exists, so any stale blob is
                         // removed first.

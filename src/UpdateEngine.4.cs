@@ -9,11 +9,6 @@ using System.Threading;
 namespace FenroRio {
     public sealed partial class UpdateEngine {
         /// <summary>
-        /// Encoder without a byte-order mark, so a path's UTF-8 bytes, and the backup name hashed
-        /// from them, are the same here and in Recover.
-        /// </summary>
-        private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
-        /// <summary>
         /// Order matters. The lock is taken first, then any interrupted install is recovered, then
         /// signed version data is checked, then files are backed up and journaled, and only then
         /// replaced.

@@ -48,7 +48,6 @@ namespace FenroRio {
         string readyManifestHash;
         byte[] verifiedLauncherManifest, verifiedLauncherPointer;
         static HashSet<string> legacyExactPaths;
-        static readonly UTF8Encoding Utf8;
         static readonly HashSet<string> TyrannyPaths;
         static readonly HashSet<string> MarketC7Paths;
         static readonly HashSet<string> BossSchedulePaths;
@@ -83,6 +82,19 @@ namespace FenroRio {
         public static readonly string[] FashionImport582FixPaths;
         public static readonly string[] FashionImport582Paths;
         public static readonly string[] NexusExact113Paths;
+
+        static UpdateEngine() {
+            // The reviewed path lists are not part of this project, so each one starts empty and
+            // only the rules and the signed path policy admit paths.
+            TyrannyPaths = new HashSet<string>(); MarketC7Paths = new HashSet<string>(); BossSchedulePaths = new HashSet<string>();
+            TyrannyElitePaths = new HashSet<string>(); TyrannyDetailPaths = new HashSet<string>(); BattlePassPremiumIcons = new HashSet<string>();
+            VipMembershipIcons = new HashSet<string>(); GachaIcons = new HashSet<string>(); MuayOnlyQuestPaths = new HashSet<string>();
+            CombinedQuestPaths = new HashSet<string>(); MuayQuestPaths = new HashSet<string>(); OwnChatGachaIcons = new HashSet<string>();
+            NexusDarkFloraDragonPaths = NexusFourKindPaths = NexusPetDefinitionPaths = NexusBulkPaths = NexusSecondBulkPaths = NexusThirdBulkPaths =
+                NexusFollowupBulkPaths = NexusExact103Paths = NexusExact104Paths = NexusExact105Paths = NexusExact106Paths = NexusExact107Paths =
+                NexusExact108Paths = NexusExact109Paths = NexusExact111Paths = NexusExact112Paths = RuntimeUiRelease2Paths = RuntimeUiReleasePaths =
+                SkillIconSharpenPaths = FashionImport582FixPaths = FashionImport582Paths = NexusExact113Paths = new string[0];
+        }
 
         public UpdateEngine(string clientRoot, UpdateTrust identity, Func<bool> isGameRunning, IUpdateTransport download = null, Action<int> replaced = null, Func<long> available = null) {
             // The trailing separator is trimmed so the containment check in PendingTarget can
@@ -187,7 +199,7 @@ namespace FenroRio {
         /// MaxJsonLength counts characters; RecursionLimit caps nesting depth at 40.
         /// </summary>
         static JavaScriptSerializer Serializer() { return new JavaScriptSerializer { MaxJsonLength = MaxStateJsonBytes, RecursionLimit = 40 }; }
-        internal static byte[] ReadBoundedBytes(string path, int limit) {
+        internal static byte[] ReadBoundedBytes(string path, long limit) {
             NoReparse(path);
             using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read)) {
                 // Length is checked before allocating, so an oversized file throws without being
@@ -290,7 +302,10 @@ namespace FenroRio {
             activePolicy = m.path_policy;
             return m;
         }
-        static void RequireKnownSource(UpdateFile file, string actual) { }
+        static void RequireKnownSource(UpdateFile file, string actual) {
+            // A missing file, the release's own hash or a hash it replaces is a known source.
+            if (actual != null && actual != file.sha256 && (file.previous_sha256 == null || !file.previous_sha256.Contains(actual, StringComparer.Ordinal))) throw new UnknownGameFileException(file.path);
+        }
         public static Dictionary<string, PendingFile> ReadPending(string clientRoot) {
             var result = new Dictionary<string, PendingFile>(StringComparer.OrdinalIgnoreCase);
             foreach (string file in new[] { "native-install.json", "pending.json" }) {
