@@ -43,7 +43,7 @@ namespace FenroRio
                 LauncherContent content = Verified(raw);
                 UpdateEngine.NoReparse(ImageDirectory);
                 Directory.CreateDirectory(ImageDirectory);
-                var transport = new HttpUpdateTransport(trust);
+                var transport = new HttpUpdateTransport(trust) { LogRoot = root };
                 foreach (UpdateFile image in content.images.Where(image => !Present(image)))
                 {
                     string part = Path.Combine(ImageDirectory, image.sha256 + ".part");

@@ -45,7 +45,9 @@ namespace FenroRio.Tests
                     Assert.Equal(1, second.UpdatedFiles);
                     Assert.Equal(1, replaced);
                     Assert.Equal("<news>two</news>", client.Read("data/gui/news.xml"));
-                    Assert.Equal("1.0.2", new UpdateEngine(client.Path, LauncherChecks.EmbeddedTrust(), () => false).InstalledInformation().GameVersion);
+                    UpdateResult installed = new UpdateEngine(client.Path, LauncherChecks.EmbeddedTrust(), () => false).InstalledInformation();
+                    Assert.Equal("1.0.2", installed.GameVersion);
+                    Assert.Equal("Stand-in release 1.0.2", installed.PatchTitle);
                 }
             }
         }
