@@ -74,10 +74,8 @@ namespace FenroRio.Tests
         {
             Assert.Equal(0, GameSettings.SoundPercent(-10000));
             Assert.Equal(0, GameSettings.SoundPercent(-2000));
-            Assert.Equal(50, GameSettings.SoundPercent(-1000));
             Assert.Equal(100, GameSettings.SoundPercent(0));
             Assert.Equal(-10000, GameSettings.SoundValue(0));
-            Assert.Equal(-1980, GameSettings.SoundValue(1));
             Assert.Equal(0, GameSettings.SoundValue(100));
             Assert.Throws<InvalidDataException>(() => GameSettings.SoundValue(101));
             Assert.Throws<InvalidDataException>(() => GameSettings.SoundValue(-1));

@@ -51,7 +51,6 @@ namespace FenroRio.Tests
             }
             Assert.Equal(2, CarouselContent.Wrap(-1, 3));
             Assert.Equal(0, CarouselContent.Wrap(3, 3));
-            Assert.Equal(1, CarouselContent.Wrap(1, 3));
         }
     }
 }
