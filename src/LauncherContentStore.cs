@@ -49,7 +49,7 @@ namespace FenroRio
                     string part = Path.Combine(ImageDirectory, image.sha256 + ".part");
                     UpdateEngine.NoReparse(part);
                     transport.Download(image, part, delegate { }, token);
-                    if (UpdateEngine.HashFile(part) != image.sha256) { File.Delete(part); throw new InvalidDataException("Content image hash differs: " + image.path); }
+                    if (!UpdateEngine.Matches(part, image.sha256)) { File.Delete(part); throw new InvalidDataException("Content image hash differs: " + image.path); }
                     string target = Path.Combine(ImageDirectory, image.path);
                     UpdateEngine.NoReparse(target);
                     if (File.Exists(target)) File.Delete(target);
@@ -73,11 +73,7 @@ namespace FenroRio
             catch (Exception error) { LauncherLog.Error(root, "launcher-content-cache", error); return null; }
         }
 
-        bool Present(UpdateFile image)
-        {
-            string path = Path.Combine(ImageDirectory, image.path);
-            return File.Exists(path) && UpdateEngine.HashFile(path) == image.sha256;
-        }
+        bool Present(UpdateFile image) { return UpdateEngine.Matches(Path.Combine(ImageDirectory, image.path), image.sha256); }
 
         /// <summary>
         /// Checks the signature and that every image is a plain file name stored under its hash,

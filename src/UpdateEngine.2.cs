@@ -334,7 +334,7 @@ namespace FenroRio {
             } catch { }
         }
 
-        static bool Matches(string path, string hash) { return File.Exists(path) && HashFile(path) == hash; }
+        internal static bool Matches(string path, string hash) { return File.Exists(path) && HashFile(path) == hash; }
 
         void Installed(UpdateManifest manifest, byte[] raw) {
             AtomicWrite(Internal("installed-release.json"), raw);

@@ -24,14 +24,18 @@ namespace FenroRio.Tests
 
         const string Body = "[GAME OPTION]\r\ndwVer = 257\r\nbGlow = 1\r\nnSndSfx = -1000\r\nnSndMusic = -2000\r\n";
 
+        static GameSettingsSnapshot Loaded(TempDir client)
+        {
+            File.WriteAllBytes(Path.Combine(client.Path, "option.ini"), OptionFile(Body));
+            return GameSettings.Load(client.Path);
+        }
+
         [Fact]
         public void SaveWritesTheChangedVolumeAndEffectAndKeepsABackup()
         {
             using (var client = new TempDir())
             {
-                string option = Path.Combine(client.Path, "option.ini");
-                File.WriteAllBytes(option, OptionFile(Body));
-                GameSettingsSnapshot loaded = GameSettings.Load(client.Path);
+                GameSettingsSnapshot loaded = Loaded(client);
                 Assert.Equal(-1000, loaded.Get("nSndSfx"));
                 GameSettings.Save(client.Path, loaded, new Dictionary<string, int> { { "nSndSfx", GameSettings.SoundValue(75) }, { "bGlow", 0 } }, () => false);
                 GameSettingsSnapshot saved = GameSettings.Load(client.Path);
@@ -48,13 +52,11 @@ namespace FenroRio.Tests
         {
             using (var client = new TempDir())
             {
-                string option = Path.Combine(client.Path, "option.ini");
-                File.WriteAllBytes(option, OptionFile(Body));
-                GameSettingsSnapshot loaded = GameSettings.Load(client.Path);
+                GameSettingsSnapshot loaded = Loaded(client);
                 var louder = new Dictionary<string, int> { { "nSndSfx", 0 } };
                 Assert.Throws<InvalidOperationException>(() => GameSettings.Save(client.Path, loaded, louder, () => true));
                 Assert.Throws<InvalidDataException>(() => GameSettings.Save(client.Path, loaded, new Dictionary<string, int> { { "nSndSfx", 1 } }, () => false));
-                File.WriteAllBytes(option, OptionFile(Body.Replace("bGlow = 1", "bGlow = 0")));
+                File.WriteAllBytes(Path.Combine(client.Path, "option.ini"), OptionFile(Body.Replace("bGlow = 1", "bGlow = 0")));
                 Assert.Throws<InvalidOperationException>(() => GameSettings.Save(client.Path, loaded, louder, () => false));
                 Assert.Equal(0, GameSettings.Load(client.Path).Get("bGlow"));
                 Assert.Equal(-1000, GameSettings.Load(client.Path).Get("nSndSfx"));
