@@ -297,7 +297,7 @@ namespace FenroRio
                     if (web != null && web.Response != null) web.Response.Dispose();
                     // Only these exception types move on to the next source. Any other exception
                     // propagates.
-                    if (!(error is WebException || error is IOException || error is ArgumentException || error is InvalidOperationException)) throw;
+                    if (!(error is WebException || error is IOException || error is InvalidDataException || error is ArgumentException || error is InvalidOperationException)) throw;
                 }
             }
             // NameResolutionFailure allows Transfer to advance to the IPv4 route.

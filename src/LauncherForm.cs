@@ -1,5 +1,6 @@
 #pragma warning disable 0618
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -126,7 +127,8 @@ namespace FenroRio
             // The cached bitmap is rebuilt only when one of these values changes.
             string key = dpiScale + "|" + Text + "|" + FontFamily.Source + "|" + FontSize + "|" + FontWeight + "|" +
                 Foreground + "|" + ActualWidth + "|" + ActualHeight + "|" + Padding + "|" + TextTrimming + "|" +
-                TextWrapping + "|" + LineHeight + "|" + TextAlignment;
+                TextWrapping + "|" + LineHeight + "|" + TextAlignment + "|" + FontStyle + "|" + FontStretch + "|" + FlowDirection + "|" +
+                (TextDecorations == null ? "" : string.Join(",", TextDecorations.Select(d => d.Location)));
             if (cached == null || key != cachedKey)
             {
                 var ft = Format(ActualWidth);

@@ -322,7 +322,6 @@ namespace FenroRio
                         }
                     }
                 }
-                Process parent = Process.GetCurrentProcess();
                 string mhash = UpdateEngine.Hash(manifest), phash = UpdateEngine.Hash(pointer);
                 // Envelopes are stored under their own hash so later steps can re-verify them from
                 // disk.
@@ -330,7 +329,9 @@ namespace FenroRio
                 UpdateEngine.WriteEnvelope(At(phash + ".pointer"), pointer, phash);
                 // Recording the parent's start time lets the helper tell this process apart from a
                 // later one that reuses its pid.
-                LauncherUpdateJournal journal = new LauncherUpdateJournal { nonce = Guid.NewGuid().ToString("N"), state = "prepared",
+                LauncherUpdateJournal journal;
+                using (Process parent = Process.GetCurrentProcess())
+                    journal = new LauncherUpdateJournal { nonce = Guid.NewGuid().ToString("N"), state = "prepared",
                     old_sha256 = UpdateEngine.HashFile(target), manifest_file = mhash + ".manifest", manifest_sha256 = mhash,
                     pointer_file = phash + ".pointer", pointer_sha256 = phash, parent_pid = parent.Id, parent_started = parent.StartTime.ToUniversalTime().Ticks };
                 // Checks freshness before any bytes are downloaded.

@@ -226,7 +226,7 @@ namespace FenroRio
                     // install.
                     string folder = Path.Combine(LauncherChecks.ClientRoot, ".ran-update", "launcher-logs");
                     Directory.CreateDirectory(folder);
-                    Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true });
+                    using (Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = true })) { }
                 }
                 catch (Exception ex) { MessageBox.Show(ex.Message, "เปิดโฟลเดอร์ไม่ได้"); }
             };

@@ -73,7 +73,7 @@ namespace FenroRio {
                 // backslashes.
                 string normalized = path.Replace('\\', '/');
                 if(installed.TryGetValue(normalized, out hash)) files[path] = new[] { hash };
-                else if(UpdateEngine.AllowedPath(normalized)) files[path] = new string[0];
+                else if(manifest != null && UpdateEngine.AllowedPath(normalized)) files[path] = new string[0];
                 // Signed assets keep the manifest hash, and a pending hash never overrides them.
                 if(protectedRelease && ProtectedPlayerLaunch.SignedAssets.Contains(normalized, StringComparer.Ordinal)) continue;
                 PendingFile stage;

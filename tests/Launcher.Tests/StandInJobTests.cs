@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -26,6 +27,15 @@ namespace FenroRio.Tests
                 files.File("data/gui/news.xml", "<news>one</news>");
                 files.File("GameClient.exe", "game");
                 StandIn.Feed("build", files.Path, feed.Path, "--version", "1.0.1");
+                // With the feed down, a resolver that knows no such name moves on to the next
+                // resolver and then to the IPv4 route; the failure is the network's.
+                feed.File("unknown-name.json", "{\"Status\":3}");
+                using (new StandIn("stubs/feed/feed.py", 8444, "serve", feed.Path, "--port", "8444"))
+                {
+                    var offline = new HttpUpdateTransport(LauncherChecks.EmbeddedTrust()) { LogRoot = client.Path };
+                    Assert.Throws<WebException>(() => offline.Metadata("latest", CancellationToken.None));
+                    Assert.Contains("route=ipv4", File.ReadAllText(Directory.GetFiles(Path.Combine(client.Path, ".ran-update", "launcher-logs")).Single()));
+                }
                 using (new StandIn("stubs/feed/feed.py", 8443, "serve", feed.Path))
                 {
                     var engine = new UpdateEngine(client.Path, LauncherChecks.EmbeddedTrust(), () => false);
