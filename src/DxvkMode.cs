@@ -160,8 +160,8 @@ namespace FenroRio {
 			if (File.Exists(p)) { if (Ours(root)) return true; LauncherLog.Event(root, "dxvk-skip foreign-d3d9"); return false; }
 			byte[] bytes; using (var s = typeof(DxvkMode).Assembly.GetManifestResourceStream(Resource)) { if (s == null) return false; using (var ms = new MemoryStream()) { s.CopyTo(ms); bytes = ms.ToArray(); } }
 			if (!string.Equals(UpdateEngine.Hash(bytes), Sha256, StringComparison.OrdinalIgnoreCase)) return false;
-			var root2 = Path.Combine(root, ".ran-update"); Directory.CreateDirectory(root2);
-			var tmp = Path.Combine(root2, "dxvk-" + Guid.NewGuid().ToString("N") + ".tmp");
+			var work = Path.Combine(root, ".ran-update"); Directory.CreateDirectory(work);
+			var tmp = Path.Combine(work, "dxvk-" + Guid.NewGuid().ToString("N") + ".tmp");
 			try {
 				// CreateNew with a GUID name avoids clashes. Flush(true) reaches disk before the
 				// rehash.
@@ -201,11 +201,11 @@ namespace FenroRio {
 					foreach (var dev in devices.Take((int)count)) {
 						vkGetPhysicalDeviceProperties(dev, props);
 						uint api = (uint)Marshal.ReadInt32(props, 0);
-						var arch = (uint)Marshal.ReadInt32(props, 16);
+						var deviceType = (uint)Marshal.ReadInt32(props, 16);
 						// Type 2 is discrete and type 1 integrated. Discrete wins even with a
 						// lower version.
-						if (arch == 2) discrete = Math.Max(discrete, api);
-						else if (arch == 1) other = Math.Max(other, api);
+						if (deviceType == 2) discrete = Math.Max(discrete, api);
+						else if (deviceType == 1) other = Math.Max(other, api);
 					}
 					return discrete != 0 ? discrete : other;
 				} finally { if (inst != IntPtr.Zero) vkDestroyInstance(inst, IntPtr.Zero); Marshal.FreeHGlobal(props); Marshal.FreeHGlobal(app); }

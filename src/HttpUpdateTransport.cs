@@ -109,8 +109,8 @@ namespace FenroRio
         {
             // Gzip is accepted only for release manifests. Objects must come as identity so byte
             // ranges and sizes match the file on disk.
-            var root = uri.AbsolutePath.StartsWith(this.root.AbsolutePath + "releases/", StringComparison.Ordinal);
-            return OpenWebRequest(uri, proxy, offset, token, root);
+            var acceptGzip = uri.AbsolutePath.StartsWith(root.AbsolutePath + "releases/", StringComparison.Ordinal);
+            return OpenWebRequest(uri, proxy, offset, token, acceptGzip);
         }
 
         private Reply OpenWebRequest(Uri uri, bool proxy, long offset, CancellationToken token, bool acceptGzip)

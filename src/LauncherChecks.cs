@@ -125,10 +125,10 @@ namespace FenroRio {
             // manifest hash blocks repair.
             if(!ReviewedFiles()[name].Contains(expected,StringComparer.OrdinalIgnoreCase)||!accepted.Contains(expected,StringComparer.OrdinalIgnoreCase)) throw new InvalidDataException("Embedded config differs from required hash: "+name);
             string metadata=Path.Combine(root,".ran-update"); UpdateEngine.NoReparse(metadata); Directory.CreateDirectory(metadata);
-            string transaction=Path.Combine(metadata,"update.lock"); UpdateEngine.NoReparse(transaction);
+            string updateLock=Path.Combine(metadata,"update.lock"); UpdateEngine.NoReparse(updateLock);
             // Under the exclusive lock the hash and the running game are checked again, because
             // either may have changed since the first check.
-            using(new FileStream(transaction,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
+            using(new FileStream(updateLock,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
                 UpdateEngine.NoReparse(target); before=File.Exists(target)?Sha256(target):null;
                 if(accepted.Contains(before,StringComparer.OrdinalIgnoreCase)) return true;
                 if(gameRunning()) return false;

@@ -137,7 +137,7 @@ namespace FenroRio
         /// <summary>
         /// Only lowercase hex is accepted, and \z rejects a trailing newline that $ would allow.
         /// </summary>
-        static bool Hash(string value) { return value != null && Regex.IsMatch(value, @"\A[a-f0-9]{64}\z"); }
+        static bool IsHash(string value) { return value != null && Regex.IsMatch(value, @"\A[a-f0-9]{64}\z"); }
 
         /// <summary>
         /// Null means no offer and is allowed; callers check for null themselves. Example: version
@@ -149,7 +149,7 @@ namespace FenroRio
             if (release == null) return;
             Version version, minimum;
             if (!Version.TryParse(release.version, out version) || !Version.TryParse(release.min_from, out minimum) ||
-                minimum < new Version("0.5.4") || minimum > version || !Hash(release.sha256) || release.bytes < 1L ||
+                minimum < new Version("0.5.4") || minimum > version || !IsHash(release.sha256) || release.bytes < 1L ||
                 release.bytes > 16777216L || release.@object != "objects/" + release.sha256 ||
                 (release.flavor != null && release.flavor != "player" && release.flavor != "test"))
                 throw new InvalidDataException("Invalid signed Launcher release");
@@ -171,7 +171,7 @@ namespace FenroRio
                 UpdateEngine.ReadBoundedBytes(path, (long)1024 * 1024 * 1024 * 3 / 2)).TrimStart('\uFEFF'));
             // A nonce has the 32 lowercase hex digits that Guid "N" formatting produces.
             if (j == null || !Regex.IsMatch(j.nonce ?? "", @"\A[a-f0-9]{32}\z") ||
-                !Hash(j.old_sha256) || !new[] {"prepared", "swapped", "success", "rolledback"}.Contains(j.state))
+                !IsHash(j.old_sha256) || !new[] {"prepared", "swapped", "success", "rolledback"}.Contains(j.state))
                 throw new InvalidDataException("Invalid Launcher journal");
             return j;
         }
@@ -188,7 +188,7 @@ namespace FenroRio
                 if (b.Length > 1024L * 1024 * 1024) throw new InvalidDataException("Launcher envelope too large");
                 return b;
             }
-            if (legacy != null || !Hash(hash) || file != hash + suffix) throw new InvalidDataException("Invalid Launcher envelope reference");
+            if (legacy != null || !IsHash(hash) || file != hash + suffix) throw new InvalidDataException("Invalid Launcher envelope reference");
             byte[] bytes = UpdateEngine.ReadBoundedBytes(At(file), (long)1024 * 1024 * 1024);
             if (UpdateEngine.Hash(bytes) != hash) throw new InvalidDataException("Launcher envelope SHA256 differs");
             return bytes;
@@ -451,7 +451,7 @@ namespace FenroRio
                         // Verify inside the same lock as the
                         // replacement, so a second helper cannot change the
                         // candidate between validation and File.Replace.
-                        using (FileStream helperLock = UpdateLock())
+                        using (FileStream updateLock = UpdateLock())
                         {
                             Verified(j, true);
                             Safe(target + ".old");
@@ -503,7 +503,7 @@ namespace FenroRio
                         // If the swap never happened, only the journal is marked rolled back.
                         if (!Matches(target, j.old_sha256))
                         {
-                            using (FileStream helperLock = UpdateLock())
+                            using (FileStream updateLock = UpdateLock())
                             {
                                 // Restores only when both files are exactly the expected bits;
                                 // otherwise the files are left untouched.

@@ -100,8 +100,8 @@ namespace FenroRio {
                         PendingFiles = pendingFiles.Values.ToArray(),
                         PreviousGameVersion = previousGameVersion };
                 }
-                Guid aggregate;
-                if (!Guid.TryParseExact(pointer.release_id, "D", out aggregate)
+                Guid parsedRelease;
+                if (!Guid.TryParseExact(pointer.release_id, "D", out parsedRelease)
                     || !IsHash(pointer.manifest_sha256))
                     throw new InvalidDataException("ข้อมูลเวอร์ชันไม่ครบ");
                 // A cached ready result is reused only when the pointer, the installed manifest,
@@ -189,9 +189,9 @@ namespace FenroRio {
                 // Each file must be either a pending file whose hash is unchanged or come from a
                 // known source. An unknown local edit stops the run before anything is downloaded.
                 foreach (var item in manifest.files) {
-                    PendingFile xp;
-                    if (pendingFiles.TryGetValue(item.path, out xp)) {
-                        if (beforeStates[item.path] != xp.sha256)
+                    PendingFile pending;
+                    if (pendingFiles.TryGetValue(item.path, out pending)) {
+                        if (beforeStates[item.path] != pending.sha256)
                             throw new UnknownGameFileException(item.path);
                     } else if (!IsOwnLauncher(item)) {
                         RequireKnownSource(item, beforeStates[item.path]);
