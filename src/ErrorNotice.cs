@@ -29,7 +29,7 @@ namespace FenroRio
             string safeType = Regex.IsMatch(type ?? "", @"\A[a-zA-Z0-9_.]{1,160}\z")
                 ? type : "UpdateError";
             return time.ToString("o", CultureInfo.InvariantCulture) +
-                "\nLauncher 0.5.33\ngame=" + safeGame +
+                "\nLauncher " + UpdateEngine.LauncherVersion + "\ngame=" + safeGame +
                 "\nerror=" + safeType + "\n" + details;
         }
 

@@ -124,7 +124,7 @@ namespace FenroRio
             request.Timeout = -1;
             request.ReadWriteTimeout = idleTimeout;
             request.Proxy = proxy ? WebRequest.GetSystemWebProxy() : null;
-            request.UserAgent = "FenroRio/0.5.33";
+            request.UserAgent = "FenroRio/" + UpdateEngine.LauncherVersion;
             request.AutomaticDecompression = DecompressionMethods.None;
             request.Headers[HttpRequestHeader.AcceptEncoding] = acceptGzip ? "gzip" : "identity";
             // At least six concurrent connections per host.
@@ -191,7 +191,7 @@ namespace FenroRio
                 // The socket goes to an IP address, but Host carries the authority (host plus any
                 // non-default port). TLS is checked against the host name.
                 var request = "GET " + uri.PathAndQuery + " HTTP/1.1\r\nHost: " + uri.Authority +
-                    "\r\nUser-Agent: FenroRio/0.5.33\r\nAccept-Encoding: identity\r\nConnection: close\r\n" +
+                    "\r\nUser-Agent: FenroRio/" + UpdateEngine.LauncherVersion + "\r\nAccept-Encoding: identity\r\nConnection: close\r\n" +
                     (offset > 0 ? "Range: bytes=" + offset.ToString(CultureInfo.InvariantCulture) + "-\r\n" : "") + "\r\n";
                 var bytes = Encoding.ASCII.GetBytes(request); stream.Write(bytes, 0, bytes.Length);
                 var headers = new StringBuilder();
@@ -347,7 +347,7 @@ namespace FenroRio
         {
             // The 1 GiB cap applies to the declared length when known, and to the running total
             // when it is -1.
-            if (response.Status != 200 || response.Length > 1024 * 1024 * 1024)
+            if (response.Status != 200 || response.Length > UpdateEngine.MaxEnvelopeBytes)
                 throw new InvalidDataException("ข้อมูลเวอร์ชันไม่ถูกต้องหรือใหญ่เกินกำหนด");
             var buffer = new byte[16384]; long written = 0;
             while (true)
@@ -359,7 +359,7 @@ namespace FenroRio
                 // here would double them.
                 if (Control != null && response.Gzip == null) Control.Account(count, token);
                 token.ThrowIfCancellationRequested(); written += count;
-                if (written > 1024 * 1024 * 1024) throw new InvalidDataException("ข้อมูลเวอร์ชันใหญ่เกินกำหนด");
+                if (written > UpdateEngine.MaxEnvelopeBytes) throw new InvalidDataException("ข้อมูลเวอร์ชันใหญ่เกินกำหนด");
                 data.Write(buffer, 0, count);
             }
         }

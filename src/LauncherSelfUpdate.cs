@@ -15,7 +15,7 @@ namespace FenroRio
     public sealed class LauncherSelfUpdate
     {
         public const string FileName = "SOLBELOR Launcher.exe";
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 1610612736 };
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = UpdateEngine.MaxStateJsonBytes };
 
         readonly string directory, work, target;
         readonly UpdateTrust trust;
@@ -168,7 +168,7 @@ namespace FenroRio
         {
             string path = At("journal.json");
             LauncherUpdateJournal j = Json.Deserialize<LauncherUpdateJournal>(Encoding.UTF8.GetString(
-                UpdateEngine.ReadBoundedBytes(path, (long)1024 * 1024 * 1024 * 3 / 2)).TrimStart('\uFEFF'));
+                UpdateEngine.ReadBoundedBytes(path, UpdateEngine.MaxStateJsonBytes)).TrimStart('\uFEFF'));
             // A nonce has the 32 lowercase hex digits that Guid "N" formatting produces.
             if (j == null || !Regex.IsMatch(j.nonce ?? "", @"\A[a-f0-9]{32}\z") ||
                 !IsHash(j.old_sha256) || !new[] {"prepared", "swapped", "success", "rolledback"}.Contains(j.state))
@@ -185,11 +185,11 @@ namespace FenroRio
             if (file == null && hash == null)
             {
                 byte[] b = Convert.FromBase64String(legacy);
-                if (b.Length > 1024L * 1024 * 1024) throw new InvalidDataException("Launcher envelope too large");
+                if (b.Length > UpdateEngine.MaxEnvelopeBytes) throw new InvalidDataException("Launcher envelope too large");
                 return b;
             }
             if (legacy != null || !IsHash(hash) || file != hash + suffix) throw new InvalidDataException("Invalid Launcher envelope reference");
-            byte[] bytes = UpdateEngine.ReadBoundedBytes(At(file), (long)1024 * 1024 * 1024);
+            byte[] bytes = UpdateEngine.ReadBoundedBytes(At(file), UpdateEngine.MaxEnvelopeBytes);
             if (UpdateEngine.Hash(bytes) != hash) throw new InvalidDataException("Launcher envelope SHA256 differs");
             return bytes;
         }
@@ -213,7 +213,7 @@ namespace FenroRio
                 manifest.sequence != pointer.sequence || manifest.release_id != pointer.release_id ||
                 UpdateEngine.Hash(manifestBytes) != pointer.manifest_sha256 ||
                 !DateTimeOffset.TryParse(pointer.expires_at, CultureInfo.InvariantCulture, DateTimeStyles.None, out expiry) ||
-                (fresh && (expiry <= DateTimeOffset.UtcNow || expiry > DateTimeOffset.UtcNow.AddHours(400.0 * 24.0))))
+                (fresh && (expiry <= DateTimeOffset.UtcNow || expiry > DateTimeOffset.UtcNow.AddHours(UpdateEngine.PointerMaxHours))))
                 throw new InvalidDataException("Launcher release identity/pointer changed or expired");
             ValidateRelease(manifest.launcher);
             if (manifest.launcher == null || (manifest.launcher.flavor ?? "player") != "player")
@@ -276,9 +276,7 @@ namespace FenroRio
             }
             LauncherRelease release = UpdateEngine.VerifyEnvelope<UpdateManifest>(manifest, trust).launcher;
             ValidateRelease(release);
-            // The same version literal appears in RunHelper and ErrorNotice.Report; change all
-            // three together.
-            Version current = new Version("0.5.33");
+            Version current = new Version(UpdateEngine.LauncherVersion);
             // The first matching reason wins. Example: running 0.5.33, an offer of 0.5.40 with
             // min_from 0.5.34 gives below-min-from.
             string reason = release == null ? "no-offer" :
@@ -427,8 +425,8 @@ namespace FenroRio
                 LauncherRelease release = Verified(j, false).launcher;
                 // Repeats the staging version gate, so an edited journal cannot push a downgrade
                 // through the helper.
-                if (new Version(release.version) <= new Version("0.5.33") ||
-                    new Version(release.min_from) > new Version("0.5.33"))
+                if (new Version(release.version) <= new Version(UpdateEngine.LauncherVersion) ||
+                    new Version(release.min_from) > new Version(UpdateEngine.LauncherVersion))
                     throw new InvalidDataException("Launcher helper cannot downgrade or bypass min_from");
                 if (j.state == "success" || j.state == "rolledback") { Report(directory, "skip", "transaction-finished", null, true); return 0; }
                 // Written only after identity and release checks; StartHelper treats it as the

@@ -32,7 +32,7 @@ namespace FenroRio
 {
     public sealed class Program
     {
-        private const string Version = "0.5.33";
+        private const string Version = UpdateEngine.LauncherVersion;
         private const string WebsiteUrl = "https://launcher-portal.example";
         private const string TopupUrl = "https://launcher-portal.example/go/topup";
         private const string RegisterUrl = "https://launcher-portal.example/#register";

@@ -80,7 +80,7 @@ namespace FenroRio {
                     || !DateTimeOffset.TryParse(pointer.expires_at, CultureInfo.InvariantCulture,
                         DateTimeStyles.None, out pointerExpires)
                     || pointerExpires <= DateTimeOffset.UtcNow
-                    || pointerExpires > DateTimeOffset.UtcNow.AddHours(9600))
+                    || pointerExpires > DateTimeOffset.UtcNow.AddHours(PointerMaxHours))
                     throw new InvalidDataException("ข้อมูลเวอร์ชันหมดอายุหรือไม่รองรับ");
                 var accepted = File.Exists(Internal("accepted.json"))
                     ? Serializer().Deserialize<AcceptedUpdate>(ReadStateText(Internal("accepted.json"), MaxEnvelopeBytes))
