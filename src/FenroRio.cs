@@ -1,23 +1,12 @@
-using Microsoft.Win32;
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Cache;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Security.Cryptography;
-using System.IO.Compression;
-using System.Diagnostics.CodeAnalysis;
-using System.Collections.Concurrent;
 
 namespace FenroRio
 {

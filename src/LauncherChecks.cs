@@ -189,8 +189,7 @@ namespace FenroRio {
             // Probes run at once, each bounded by 1500 ms. Ports and ServiceNames pair by index
             // and need equal length.
             PortCheck[] services = await Task.WhenAll(Ports.Select(async (p,i) => new PortCheck { Port=p, Name=ServiceNames[i], Ready=await ProbePort(VmAddress,p,1500) }));
-            CheckResult result = new CheckResult { Files = await files, Services = services };
-            return result;
+            return new CheckResult { Files = await files, Services = services };
         }
         public static string ServerState(CheckResult check) {
             if(check == null || check.Services == null || check.Services.Length == 0) return "unknown";

@@ -405,7 +405,7 @@ namespace FenroRio
         Process Launch(string nonce) { return Process.Start(new ProcessStartInfo(target, nonce == null ? "" : "--self-update-health " + nonce) { UseShellExecute = false, WorkingDirectory = directory }); }
         FileStream UpdateLock()
         {
-            string game = directory, marker = Path.Combine(game, ".ran-update"),
+            string marker = Path.Combine(directory, ".ran-update"),
                    path = Path.Combine(marker, "update.lock");
             Safe(path); Directory.CreateDirectory(marker);
             return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -43,12 +44,12 @@ namespace FenroRio
         // yields null so the ordinary First Run/Update flow continues.
         internal static ProtectedPlayerLaunch FromApprovedInventory(string root, UpdateManifest installed)
         {
-            if (installed == null || !System.Linq.Enumerable.Any(installed.files, file => file.path == ManifestName))
+            if (installed == null || !installed.files.Any(file => file.path == ManifestName))
             {
                 return null;
             }
             // A plaintext copy of either DLL, in any letter case, makes the whole release invalid.
-            if (System.Linq.Enumerable.Any(installed.files, file =>
+            if (installed.files.Any(file =>
                     string.Equals(file.path, "RANPerfHUD.dll", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(file.path, "RPGuard.dll", StringComparison.OrdinalIgnoreCase)))
             { throw new InvalidDataException("Protected release contains a plaintext DLL"); }
@@ -99,8 +100,7 @@ namespace FenroRio
 
         private static UpdateFile Required(UpdateManifest installed, string path)
         {
-            UpdateFile[] matches = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(
-                installed.files, file => file.path == path));
+            UpdateFile[] matches = installed.files.Where(file => file.path == path).ToArray();
             // Zero or duplicate entries for a path are rejected. The hash must be lowercase hex,
             // the same form OpenVerified computes, so a plain string compare is enough.
             if (matches.Length != 1 || matches[0].bytes <= 0 || !Sha256.IsMatch(matches[0].sha256 ?? ""))
@@ -139,7 +139,7 @@ namespace FenroRio
 
         // Start the broker while the verified descriptor, broker and game files stay locked.
         // Key acquisition intentionally completes before prepareRenderer(), so failures leave the prior HUD/Proxy in place.
-        public async System.Threading.Tasks.Task<Process> StartAsync(Action prepareRenderer)
+        public async Task<Process> StartAsync(Action prepareRenderer)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(root, BrokerName))
             {
@@ -188,7 +188,7 @@ namespace FenroRio
         internal static async Task<Dictionary<string,string>> RequestKeysAsync(Uri endpoint, Guid release, string manifestHash, string certificatePin = null)
         {
             // This adds TLS 1.2 to the process-wide protocol set without removing the others.
-            System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 512, RecursionLimit = 4 };
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
             request.Method = "POST"; request.ContentType = "application/json"; request.AllowAutoRedirect = false;

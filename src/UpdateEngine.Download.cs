@@ -157,9 +157,8 @@ public sealed partial class UpdateEngine {
                     if (!(e is IOException || e is WebException || e is InvalidDataException || e is NotSupportedException)) throw;
                 } finally { if (transferred && !token.IsCancellationRequested && File.Exists(part)) File.Delete(part); }
             }
-            var queue = missing.Values;
             try {
-                System.Threading.Tasks.Parallel.ForEach(queue, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 6, CancellationToken = token }, file => {
+                System.Threading.Tasks.Parallel.ForEach(missing.Values, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 6, CancellationToken = token }, file => {
                     string blob = Internal(file.sha256 + ".blob"), part = Internal(file.sha256 + ".part");
                     bool verified = false;
                     // An already valid blob is counted as fully received without downloading.

@@ -365,7 +365,7 @@ namespace FenroRio {
 
         UpdateResult Described(UpdateManifest manifest, bool ready, bool waiting = false, string error = null, string previousGameVersion = null) {
             return new UpdateResult { Ready = ready, WaitingForGame = waiting, Error = error,
-                GameVersion = manifest.game_version, Notes = manifest.notes, PatchTitle = UpdateEngine.DisplayTitle(manifest),
+                GameVersion = manifest.game_version, Notes = manifest.notes, PatchTitle = DisplayTitle(manifest),
                 PatchIds = manifest.patch_ids, ReleaseId = manifest.release_id,
                 PendingFiles = pendingFiles.Values.ToArray(),
                 PreviousGameVersion = previousGameVersion };
@@ -398,7 +398,7 @@ namespace FenroRio {
         }
 
         static void Report(Action<UpdateProgress> progress, string phase, string title, string detail, double percent, bool indeterminate, UpdateManifest manifest = null, int done = 0, int total = 0) {
-            if (progress != null) progress(new UpdateProgress { Phase = phase, Done = done, Total = total, Title = title, Detail = detail, Percent = percent, Indeterminate = indeterminate, GameVersion = manifest == null ? null : manifest.game_version, PatchTitle = manifest == null ? null : UpdateEngine.DisplayTitle(manifest), PatchIds = manifest == null ? null : manifest.patch_ids, ReleaseId = manifest == null ? null : manifest.release_id });
+            if (progress != null) progress(new UpdateProgress { Phase = phase, Done = done, Total = total, Title = title, Detail = detail, Percent = percent, Indeterminate = indeterminate, GameVersion = manifest == null ? null : manifest.game_version, PatchTitle = manifest == null ? null : DisplayTitle(manifest), PatchIds = manifest == null ? null : manifest.patch_ids, ReleaseId = manifest == null ? null : manifest.release_id });
         }
 
         static Action<int> FileProgress(Action<UpdateProgress> progress, string phase, string detail, UpdateManifest manifest, int total) {

@@ -1,38 +1,9 @@
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
-using System.Dynamic;
 using System.IO;
-using System.IO.Compression;
-using System.IO.IsolatedStorage;
-using System.IO.MemoryMappedFiles;
-using System.IO.Pipes;
 using System.Linq;
-using System.Runtime;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using System.Windows.Markup;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using Convert = System.Convert;
-using Uri = System.Uri;
-using Path = System.IO.Path;
-using File = System.IO.File;
 
 namespace FenroRio
 {

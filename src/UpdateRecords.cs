@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
-using System.Windows.Controls;
-
 namespace FenroRio
 {
     /// <summary>
