@@ -147,7 +147,7 @@ namespace FenroRio
                 byte[] px = new byte[(w * 3) * (h * 3) * 4];
                 // The stride is w × 3 pixels × 4 bytes per row.
                 bmp.CopyPixels(px, w * 12, 0);
-                byte[] half = new byte[w * h * 4];
+                byte[] averaged = new byte[w * h * 4];
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < w; x++)
                         for (int ch = 0; ch < 4; ch++)
@@ -159,11 +159,11 @@ namespace FenroRio
                             // Rounds to nearest rather than down, e.g. a sum of 13 gives 17/9 = 1
                             // and 14 gives 18/9 = 2. The largest sum, 9 × 255 = 2295, gives 255,
                             // so the result always fits a byte.
-                            half[(y * w + x) * 4 + ch] = (byte)((sum + 4) / 9);
+                            averaged[(y * w + x) * 4 + ch] = (byte)((sum + 4) / 9);
                         }
                 // At 96 × PixelsPerDip DPI, the w × h bitmap spans ActualWidth × ActualHeight
                 // DIPs, give or take the ceiling rounding.
-                cached = BitmapSource.Create(w, h, 96 * dpiScale, 96 * dpiScale, PixelFormats.Pbgra32, null, half, w * 4);
+                cached = BitmapSource.Create(w, h, 96 * dpiScale, 96 * dpiScale, PixelFormats.Pbgra32, null, averaged, w * 4);
                 cached.Freeze();
                 cachedKey = key;
             }
