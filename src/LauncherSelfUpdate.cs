@@ -135,11 +135,6 @@ namespace FenroRio
         }
 
         /// <summary>
-        /// Only lowercase hex is accepted, and \z rejects a trailing newline that $ would allow.
-        /// </summary>
-        static bool IsHash(string value) { return value != null && Regex.IsMatch(value, @"\A[a-f0-9]{64}\z"); }
-
-        /// <summary>
         /// Null means no offer and is allowed; callers check for null themselves. Example: version
         /// 0.6.0 with min_from 0.5.10 passes. min_from 0.5.3, a size of 0, or a size over 16777216
         /// bytes fails.
@@ -149,7 +144,7 @@ namespace FenroRio
             if (release == null) return;
             Version version, minimum;
             if (!Version.TryParse(release.version, out version) || !Version.TryParse(release.min_from, out minimum) ||
-                minimum < new Version("0.5.4") || minimum > version || !IsHash(release.sha256) || release.bytes < 1L ||
+                minimum < new Version("0.5.4") || minimum > version || !UpdateEngine.IsHash(release.sha256) || release.bytes < 1L ||
                 release.bytes > 16777216L || release.@object != "objects/" + release.sha256 ||
                 (release.flavor != null && release.flavor != "player" && release.flavor != "test"))
                 throw new InvalidDataException("Invalid signed Launcher release");
@@ -171,7 +166,7 @@ namespace FenroRio
                 UpdateEngine.ReadBoundedBytes(path, UpdateEngine.MaxStateJsonBytes)).TrimStart('\uFEFF'));
             // A nonce has the 32 lowercase hex digits that Guid "N" formatting produces.
             if (j == null || !Regex.IsMatch(j.nonce ?? "", @"\A[a-f0-9]{32}\z") ||
-                !IsHash(j.old_sha256) || !new[] {"prepared", "swapped", "success", "rolledback"}.Contains(j.state))
+                !UpdateEngine.IsHash(j.old_sha256) || !new[] {"prepared", "swapped", "success", "rolledback"}.Contains(j.state))
                 throw new InvalidDataException("Invalid Launcher journal");
             return j;
         }
@@ -188,7 +183,7 @@ namespace FenroRio
                 if (b.Length > UpdateEngine.MaxEnvelopeBytes) throw new InvalidDataException("Launcher envelope too large");
                 return b;
             }
-            if (legacy != null || !IsHash(hash) || file != hash + suffix) throw new InvalidDataException("Invalid Launcher envelope reference");
+            if (legacy != null || !UpdateEngine.IsHash(hash) || file != hash + suffix) throw new InvalidDataException("Invalid Launcher envelope reference");
             byte[] bytes = UpdateEngine.ReadBoundedBytes(At(file), UpdateEngine.MaxEnvelopeBytes);
             if (UpdateEngine.Hash(bytes) != hash) throw new InvalidDataException("Launcher envelope SHA256 differs");
             return bytes;

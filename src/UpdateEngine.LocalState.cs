@@ -235,7 +235,7 @@ namespace FenroRio {
         /// <summary>
         /// Only lowercase hex is accepted. \z also rejects a trailing newline that $ would allow.
         /// </summary>
-        static bool IsHash(string value) { return value != null && Regex.IsMatch(value, "\\A[a-f0-9]{64}\\z"); }
+        internal static bool IsHash(string value) { return value != null && Regex.IsMatch(value, "\\A[a-f0-9]{64}\\z"); }
 
         public static bool SafePendingPath(string value) {
             if (!SafeGamePath(value)) return false;
